@@ -1,0 +1,81 @@
+using EasySmartCardApp.vo;
+using System;
+using System.Text;
+
+namespace EasySmartCardApp.util
+{
+    class HttpIOUtil
+    {
+        private static readonly string LINE = "\r\n";
+
+        /// <summary>
+        /// 取用請求訊息
+        /// </summary>
+        /// <param name="data"></param>
+        /// <returns></returns>
+        public static HttpVO Request(string data)
+        {
+            HttpVO vo = new HttpVO();
+            if (data.IndexOf("OPTIONS /") > -1 && data.IndexOf("HTTP/1.") > -1)
+            {
+                vo.Status = "C";
+            }
+            else if (data.IndexOf("HTTP/1.") > -1)
+            {
+                if (data.IndexOf("POST ") > -1)
+                {
+                    string reqStr = data.Substring(data.IndexOf("POST "));
+                    string body = reqStr.Substring(reqStr.IndexOf(LINE + LINE) + 4);
+                    reqStr = reqStr.Replace(LINE + LINE + body, "");
+                    reqStr = reqStr.Substring(reqStr.IndexOf(LINE) + 2);
+
+                    var header = StringUtil.HeaderStr2DT(reqStr);
+                    string contentType = header["content-type"].ToLower().Trim();
+                    if (contentType.StartsWith("application/json"))
+                    {
+                        vo.Data = body;
+                        vo.Status = "S";
+                    }
+                    else
+                    {
+                        vo.Status = "I";
+                    }
+                }
+                else
+                {
+                    vo.Status = "I";
+                }
+            }
+            return vo;
+        }
+
+        public static byte[] Response()
+        {
+            return Response("", "application/json");
+        }
+
+        public static byte[] Response(string data)
+        {
+            return Response(data, "application/json");
+        }
+
+        public static byte[] Response(string data, string contentType)
+        {
+            if (data == null)
+                data = "";
+
+            StringBuilder sb = new StringBuilder();
+            sb.Append("HTTP/1.1 200 OK").Append(LINE);
+            sb.Append("Connection: keep-alive").Append(LINE);
+            sb.Append("Access-Control-Allow-Origin: *").Append(LINE);
+            sb.Append("Access-Control-Allow-Methods: GET, POST, DELETE, PUT").Append(LINE);
+            sb.Append("Access-Control-Allow-Headers: X-Requested-With, Content-Type, X-Codingpedia").Append(LINE);
+            sb.Append("Content-Type: ").Append(contentType).Append(LINE);
+            sb.Append("Content-Length: ").Append(Encoding.UTF8.GetBytes(data).Length).Append(LINE);
+            sb.Append("Date: ").Append(DateTime.Now.ToString("EEE,d MMM yyyy hh:mm:ss z")).Append(LINE);
+            sb.Append(LINE);
+            sb.Append(data);
+            return Encoding.UTF8.GetBytes(sb.ToString());
+        }
+    }
+}
