@@ -10,20 +10,27 @@ namespace EasySmartCardApp.Tests
 {
     /// <summary>
     /// Starts the built EasySmartCardApp.exe under mono, as its users start it, waits until it accepts
-    /// on localhost:28440 and ends it when the tests are done. It needs an X display (xvfb-run).
+    /// on localhost:28440 and ends it when the tests are done. It needs an X display (xvfb-run) and the
+    /// smart-card stand-in built in stubs/ (make -C stubs), which plays the readers of ReadersFile.
     /// </summary>
     public sealed class ProgramFixture : IDisposable
     {
         private readonly Process process;
         private readonly StringBuilder output = new StringBuilder();
 
+        public string ReadersFile { get; } = Path.GetTempFileName();
+
         public ProgramFixture()
         {
+            string stubs = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EasySmartCardApp.exe") + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
             };
+            start.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(stubs, "stubs");
+            start.EnvironmentVariables["WINSCARD_READERS"] = ReadersFile;
             process = Process.Start(start);
             process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
@@ -49,6 +56,7 @@ namespace EasySmartCardApp.Tests
         {
             if (!process.HasExited) process.Kill();
             process.Dispose();
+            File.Delete(ReadersFile);
         }
     }
 
@@ -116,6 +124,45 @@ namespace EasySmartCardApp.Tests
         public void RequestThatIsNotAJsonPostIsRefused(string request)
         {
             Assert.Equal("{\"rc\":\"10001\",\"rm\":\"Request Tag 資料格式錯誤\"}", Body(Send(request)));
+        }
+
+        [Fact]
+        public void ReaderListGivesTheNamesOfAllReaders()
+        {
+            File.WriteAllText(program.ReadersFile, "# two readers\nReader A\nReader B|04A1B2C3\n");
+
+            Assert.Equal("{\"rc\":\"00000\",\"rm\":\"成功\",\"readerList\":[\"Reader A\",\"Reader B\"]}",
+                Body(Post("{\"funcId\":\"readerList\"}")));
+        }
+
+        [Fact]
+        public void ReaderListWithoutReadersFails()
+        {
+            File.WriteAllText(program.ReadersFile, "# no reader\n");
+
+            Assert.Equal("{\"rc\":\"20000\",\"rm\":\"讀卡機連接失敗\"}", Body(Post("{\"funcId\":\"readerList\"}")));
+        }
+
+        [Theory]
+        // The application with a version-2 purse whose ID starts with 2: the ID's BCD digits are the card number.
+        [InlineData("Reader 1|04A1B2C3|A000000322100701|022012345678901234",
+            "{\"rc\":\"00000\",\"rm\":\"成功\",\"cardUID\":\"2012345678901234\",\"cardUIDLen\":7,\"purseVerNum\":2,\"purseID\":\"2012345678901234\"}")]
+        // The application with a purse ID that does not start with 2: the UID bytes reversed, in decimal.
+        [InlineData("Reader 1|04A1B2C3|A000000322100701|021012345678901234",
+            "{\"rc\":\"00000\",\"rm\":\"成功\",\"cardUID\":\"3283263748\",\"cardUIDLen\":4,\"purseVerNum\":2,\"purseID\":\"1012345678901234\"}")]
+        [InlineData("Reader 1|04A1B2C3",
+            "{\"rc\":\"00000\",\"rm\":\"成功 [Mifare Card]\",\"cardUID\":\"3283263748\",\"cardUIDLen\":4,\"purseVerNum\":0,\"purseID\":\"\"}")]
+        [InlineData("Reader 1|04A1B2C3|A000000322100799|022012345678901234",
+            "{\"rc\":\"00000\",\"rm\":\"成功 [Mifare Card(聯名卡)]\",\"cardUID\":\"3283263748\",\"cardUIDLen\":4,\"purseVerNum\":0,\"purseID\":\"\"}")]
+        [InlineData("Reader 1|04A1B2C3|A000000322100701",
+            "{\"rc\":\"60001\",\"rm\":\"卡片狀態有問題,請洽悠遊卡公司\",\"purseVerNum\":0,\"purseID\":\"\"}")]
+        [InlineData("Reader 1", "{\"rc\":\"20000\",\"rm\":\"讀卡機連接失敗\"}")]
+        [InlineData("Reader 2|04A1B2C3", "{\"rc\":\"20000\",\"rm\":\"讀卡機連接失敗\"}")]
+        public void CardUIDReadsTheCardInTheReader(string readers, string expected)
+        {
+            File.WriteAllText(program.ReadersFile, readers + "\n");
+
+            Assert.Equal(expected, Body(Post("{\"funcId\":\"cardUID\",\"readerName\":\"Reader 1\"}")));
         }
     }
 }
