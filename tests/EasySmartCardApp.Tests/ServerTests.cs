@@ -22,14 +22,14 @@ namespace EasySmartCardApp.Tests
 
         public ProgramFixture()
         {
-            string stubs = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EasySmartCardApp.exe") + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
             };
-            start.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(stubs, "stubs");
+            start.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(root, "stubs");
             start.EnvironmentVariables["WINSCARD_READERS"] = ReadersFile;
             process = Process.Start(start);
             process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
@@ -81,10 +81,10 @@ namespace EasySmartCardApp.Tests
             }
         }
 
-        private static string Post(string json, string contentType = "application/json")
+        private static string Post(string json)
         {
-            return Send("POST / HTTP/1.1\r\nHost: localhost:28440\r\nContent-Type: " + contentType
-                + "\r\nContent-Length: " + Encoding.UTF8.GetByteCount(json) + "\r\n\r\n" + json);
+            return Send("POST / HTTP/1.1\r\nHost: localhost:28440\r\nContent-Type: application/json\r\nContent-Length: "
+                + Encoding.UTF8.GetByteCount(json) + "\r\n\r\n" + json);
         }
 
         private static string Body(string reply)
