@@ -54,7 +54,7 @@ namespace EasySmartCardApp
                         bytes = new byte[1024];
                         int bytesRec = handler.Receive(bytes);
                         data += Encoding.UTF8.GetString(bytes, 0, bytesRec);
-                        if (bytesRec < 1024)
+                        if (bytesRec == 0 || HttpIOUtil.Received(data))
                         {
                             break;
                         }

@@ -30,7 +30,7 @@ namespace EasySmartCardApp.util
                     reqStr = reqStr.Substring(reqStr.IndexOf(LINE) + 2);
 
                     var header = StringUtil.HeaderStr2DT(reqStr);
-                    string contentType = header["content-type"].ToLower().Trim();
+                    string contentType = header != null && header.ContainsKey("content-type") ? header["content-type"].ToLower().Trim() : "";
                     if (contentType.StartsWith("application/json"))
                     {
                         vo.Data = body;
@@ -47,6 +47,23 @@ namespace EasySmartCardApp.util
                 }
             }
             return vo;
+        }
+
+        /// <summary>
+        /// 請求是否收齊：標頭已結束，且本文已達 Content-Length
+        /// </summary>
+        /// <param name="data"></param>
+        /// <returns></returns>
+        public static bool Received(string data)
+        {
+            int headEnd = data.IndexOf(LINE + LINE);
+            if (headEnd < 0)
+                return false;
+            var header = StringUtil.HeaderStr2DT(data.Substring(0, headEnd));
+            int length = 0;
+            if (header != null && header.ContainsKey("content-length"))
+                int.TryParse(header["content-length"], out length);
+            return Encoding.UTF8.GetByteCount(data.Substring(headEnd + 4)) >= length;
         }
 
         public static byte[] Response()

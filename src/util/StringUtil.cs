@@ -21,7 +21,7 @@ namespace EasySmartCardApp.util
             foreach (var item in ary)
             {
                 var pa = item.Split(':');
-                dt.Add(Nvl(pa[0]), Nvl(pa[1]));
+                dt[Nvl(pa[0])] = Nvl(pa.Length > 1 ? pa[1] : null);
             }
             return dt;
         }

@@ -69,14 +69,21 @@ namespace EasySmartCardApp.Tests
             this.program = program;
         }
 
-        /// <summary>Sends raw HTTP in one write, as a browser's fetch does, and reads the reply to its end.</summary>
-        private static string Send(string request)
+        /// <summary>
+        /// Sends raw HTTP, each part in its own write 200 ms after the one before (a browser's fetch sends a
+        /// short request in one), and reads the reply to its end; no reply in 5 s fails.
+        /// </summary>
+        private static string Send(params string[] parts)
         {
-            using (var client = new TcpClient("localhost", 28440))
+            using (var client = new TcpClient("localhost", 28440) { ReceiveTimeout = 5000 })
             using (var stream = client.GetStream())
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(request);
-                stream.Write(bytes, 0, bytes.Length);
+                for (int i = 0; i < parts.Length; i++)
+                {
+                    if (i > 0) Thread.Sleep(200);
+                    byte[] bytes = Encoding.UTF8.GetBytes(parts[i]);
+                    stream.Write(bytes, 0, bytes.Length);
+                }
                 using (var reader = new StreamReader(stream, Encoding.UTF8)) return reader.ReadToEnd();
             }
         }
@@ -121,6 +128,7 @@ namespace EasySmartCardApp.Tests
         [Theory]
         [InlineData("POST / HTTP/1.1\r\nHost: localhost:28440\r\nContent-Type: text/plain\r\nContent-Length: 23\r\n\r\n{\"funcId\":\"readerList\"}")]
         [InlineData("GET / HTTP/1.1\r\nHost: localhost:28440\r\n\r\n")]
+        [InlineData("POST / HTTP/1.1\r\nHost: localhost:28440\r\nContent-Length: 23\r\n\r\n{\"funcId\":\"readerList\"}")]
         public void RequestThatIsNotAJsonPostIsRefused(string request)
         {
             Assert.Equal("{\"rc\":\"10001\",\"rm\":\"Request Tag 資料格式錯誤\"}", Body(Send(request)));
@@ -133,6 +141,20 @@ namespace EasySmartCardApp.Tests
 
             Assert.Equal("{\"rc\":\"00000\",\"rm\":\"成功\",\"readerList\":[\"Reader A\",\"Reader B\"]}",
                 Body(Post("{\"funcId\":\"readerList\"}")));
+        }
+
+        [Fact]
+        public void RequestIsReadToTheEndOfItsBody()
+        {
+            File.WriteAllText(program.ReadersFile, "Reader A\n");
+            string head = "POST / HTTP/1.1\r\nContent-Type: application/json\r\nContent-Length: 23\r\n";
+            string json = "{\"funcId\":\"readerList\"}";
+            string expected = "{\"rc\":\"00000\",\"rm\":\"成功\",\"readerList\":[\"Reader A\"]}";
+
+            // The head and the body in two writes.
+            Assert.Equal(expected, Body(Send(head + "\r\n", json)));
+            // One write of exactly 1024 bytes.
+            Assert.Equal(expected, Body(Send(head + "X-Pad: " + new string('a', 1024 - head.Length - 11 - json.Length) + "\r\n\r\n" + json)));
         }
 
         [Fact]
