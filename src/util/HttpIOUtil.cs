@@ -89,7 +89,7 @@ namespace EasySmartCardApp.util
             sb.Append("Access-Control-Allow-Headers: X-Requested-With, Content-Type, X-Codingpedia").Append(LINE);
             sb.Append("Content-Type: ").Append(contentType).Append(LINE);
             sb.Append("Content-Length: ").Append(Encoding.UTF8.GetBytes(data).Length).Append(LINE);
-            sb.Append("Date: ").Append(DateTime.Now.ToString("EEE,d MMM yyyy hh:mm:ss z")).Append(LINE);
+            sb.Append("Date: ").Append(DateTime.UtcNow.ToString("r")).Append(LINE);
             sb.Append(LINE);
             sb.Append(data);
             return Encoding.UTF8.GetBytes(sb.ToString());
