@@ -18,6 +18,7 @@ namespace EasySmartCardApp
             foreach (System.Diagnostics.Process myProcess in myProcesses)
             {
                 if (myProcess.ProcessName == "EasySmartCardApp") myProcess.Kill();
+                myProcess.Dispose();
             }
             base.OnBeforeInstall(savedState);
         }
@@ -38,6 +39,7 @@ namespace EasySmartCardApp
             foreach (System.Diagnostics.Process myProcess in myProcesses)
             {
                 if (myProcess.ProcessName == "EasySmartCardApp") myProcess.Kill();
+                myProcess.Dispose();
             }
         }
     }
