@@ -198,8 +198,8 @@ namespace EasySmartCardApp.smartCard
             // transmit call fails, otherwise the card status word as SW1*256+SW2. SendStr and
             // RcvStr get the dash-separated hex of the bytes sent and of the final answer.
             int StatusCode = 0; //狀態碼 成功/失敗
-            byte[] Send = new byte[256];
-            byte[] Rcv = new byte[256];
+            byte[] Send = new byte[261];
+            byte[] Rcv = new byte[258];
             byte[] sw = new byte[8];
             RpsLe = 0;
             byte[] bytCom = new byte[512];
@@ -228,7 +228,7 @@ namespace EasySmartCardApp.smartCard
             Array.ConstrainedCopy(bytCom, 0, Send, 0, nCommandLenth);
             SendStr = BitConverter.ToString(Send, 0, nCommandLenth);
             // The receive length is in/out for SCardTransmit. It must hold the buffer capacity
-            // (256) before every call and holds the bytes received afterwards.
+            // (258) before every call and holds the bytes received afterwards.
             RpsLe = Rcv.Length;
             // Trimmed so that Send.Length equals the command length passed to the card.
             Array.Resize(ref Send, nCommandLenth);
@@ -263,6 +263,12 @@ namespace EasySmartCardApp.smartCard
 
             }
 
+            if (StatusCode != 0)
+            {
+                RpsLe = 0;
+                return 5;
+            }
+
             RcvStr = BitConverter.ToString(Rcv, 0, RpsLe);
             // The status word is the last two bytes. For example, 90 00 gives 0x90*256+0x00 =
             // 36864.
@@ -295,8 +301,8 @@ namespace EasySmartCardApp.smartCard
         {
             // Same exchange as GM_SAM_ADPU2, but it builds no hex strings. TimeOut is not read.
             int StatusCode = 0; //狀態碼 成功/失敗
-            byte[] Send = new byte[256];
-            byte[] Rcv = new byte[256];
+            byte[] Send = new byte[261];
+            byte[] Rcv = new byte[258];
             byte[] sw = new byte[8];
             RpsLe = 0;
             byte[] bytCom = new byte[512];
@@ -329,6 +335,7 @@ namespace EasySmartCardApp.smartCard
 
             if (StatusCode != 0)
             {
+                RpsLe = 0;
                 return 5;
             }
 
@@ -348,6 +355,12 @@ namespace EasySmartCardApp.smartCard
                 RpsLe = Rcv.Length;
                 StatusCode = SCardTransmit(SC_hCardHandle, scRcvPci, Send, Send.Length, scRcvPci, Rcv, ref RpsLe);
 
+            }
+
+            if (StatusCode != 0)
+            {
+                RpsLe = 0;
+                return 5;
             }
 
             // The status word is taken from whichever answer came last, the first one or the
@@ -383,9 +396,9 @@ namespace EasySmartCardApp.smartCard
                 // Uses the protocol stored by Connect. The same request object describes both
                 // directions.
                 SCARD_IO_REQUEST scRcvPci = new SCARD_IO_REQUEST(scPrefProtocol);
-                // The whole send array goes to the card; the byte count comes from
-                // pbSendBuffer.Length. pcbRecvLength must hold pbRecvBuffer's capacity on entry.
-                nStatus = SCardTransmit(SC_hCardHandle, scRcvPci, pbSendBuffer, pbSendBuffer.Length, scRcvPci, pbRecvBuffer, ref pcbRecvLength);
+                // The first cbSendLength bytes of the send array go to the card. pcbRecvLength must
+                // hold pbRecvBuffer's capacity on entry.
+                nStatus = SCardTransmit(SC_hCardHandle, scRcvPci, pbSendBuffer, cbSendLength, scRcvPci, pbRecvBuffer, ref pcbRecvLength);
 
             }
             catch (Exception Ex)
