@@ -175,16 +175,19 @@ namespace EasySmartCardApp
 
                 if (!GetCardUID(vo, api))
                 {
+                    Disconnect(vo, api);
                     return ToRespJsonStr(vo);
                 }
 
                 if (!SelectAID(vo, api))
                 {
+                    Disconnect(vo, api);
                     return ToRespJsonStr(vo);
                 }
 
                 if (!ReadPurse(vo, api))
                 {
+                    Disconnect(vo, api);
                     return ToRespJsonStr(vo);
                 }
 

@@ -703,7 +703,7 @@ namespace EasySmartCardApp.smartCard
             try
             {
                 // The context is kept in SC_hSC for the whole card session and released in
-                // Disconnect.
+                // Disconnect, or below when the card connection fails.
                 retVal = SCardEstablishContext(SCARD_SCOPE_SYSTEM, IntPtr.Zero,
                                                    IntPtr.Zero, out SC_hSC);
                 if (retVal != 0)
@@ -715,7 +715,11 @@ namespace EasySmartCardApp.smartCard
                                           (uint)(SCardProtocolIdentifiers.T0 | SCardProtocolIdentifiers.T1),
                                           out SC_hCardHandle, out ActiveProtocol);
 
-                if (retVal != 0) throw new SystemException("Smart Card讀卡機Connect失敗");
+                if (retVal != 0)
+                {
+                    SCardReleaseContext(SC_hSC);
+                    throw new SystemException("Smart Card讀卡機Connect失敗");
+                }
 
                 // Stored so that every later transmit uses the protocol that was actually
                 // negotiated.
