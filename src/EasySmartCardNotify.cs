@@ -11,8 +11,8 @@ namespace EasySmartCardApp
             InitializeComponent();
 
             //建立執行緒
-            Thread serverThRead = new Thread(EasyCardSocketServer.StartServer);
-            serverThRead.Start();
+            Thread serverThread = new Thread(EasyCardSocketServer.StartServer);
+            serverThread.Start();
         }
 
         private void MiExit_Click(object sender, EventArgs e)
