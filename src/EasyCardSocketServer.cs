@@ -205,8 +205,7 @@ namespace EasySmartCardApp
             }
             vo.RC = rtnCode;
             vo.RM = Constant.RTNDT[rtnCode];
-            var rtnJsonStr = ToRespJsonStr(vo);
-            return rtnJsonStr;
+            return ToRespJsonStr(vo);
         }
 
         /// <summary>
@@ -231,10 +230,8 @@ namespace EasySmartCardApp
         {
             try
             {
-                int scardShareMode = (int)Enum.Parse(typeof(SCardAccessMode), "Shared");
-                int scardProtocol = (int)Enum.Parse(typeof(SCardProtocolIdentifiers), "T1");
                 uint activeProtocol = 0;
-                api.Connect(readerName, (uint)scardShareMode, (uint)scardProtocol, ref activeProtocol);
+                api.Connect(readerName, (uint)SCardAccessMode.Shared, (uint)SCardProtocolIdentifiers.T1, ref activeProtocol);
                 return true;
             }
             catch (Exception e)
@@ -257,8 +254,7 @@ namespace EasySmartCardApp
         {
             try
             {
-                int scardDisposition = (int)Enum.Parse(typeof(SCardDisposition), "LeaveCard");
-                api.Disconnect(scardDisposition);
+                api.Disconnect((int)SCardDisposition.LeaveCard);
                 return true;
             }
             catch (Exception e)
@@ -421,7 +417,7 @@ namespace EasySmartCardApp
                 }
                 
                 //版本
-                vo.PurseVerNum = Int32.Parse(Convert.ToString(pbRecv[0], 16), System.Globalization.NumberStyles.HexNumber);
+                vo.PurseVerNum = pbRecv[0];
                 //系統序號
                 byte[] bytes = new byte[8];
                 Array.Copy(pbRecv, 1, bytes, 0, 8);
