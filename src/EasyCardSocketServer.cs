@@ -287,8 +287,8 @@ namespace EasySmartCardApp
                 byte[] pbRecv = new byte[256];
                 int Len = 0;
                 string Message = null;
-                string sMessage2 = null;
-                int last = api.GM_SAM_ADPU2(sCommand, null, pbRecv, ref Len, ref Message, ref sMessage2);
+                string sMessage = null;
+                int last = api.GM_SAM_ADPU2(sCommand, null, pbRecv, ref Len, ref Message, ref sMessage);
                 if (last != 0x9000)
                 {
                     var code = "60000";
@@ -297,13 +297,13 @@ namespace EasySmartCardApp
                     return false;
                 }
 
-                byte[] CMD = new byte[Len];
+                byte[] uid = new byte[Len];
 
                 for (int i = Len; i > 0; i--)
                 {
-                    CMD[Len - i] = pbRecv[i - 1];
+                    uid[Len - i] = pbRecv[i - 1];
                 }
-                vo.CardUID = Convert.ToInt64(StringUtil.ByteArrayToString(CMD),16).ToString(); 
+                vo.CardUID = Convert.ToInt64(StringUtil.ByteArrayToString(uid),16).ToString(); 
                 vo.CardUIDLen = Len;
                 return true;
             }
