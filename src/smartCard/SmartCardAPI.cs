@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Runtime.InteropServices;
-using System.Timers; // Timer
 
 namespace EasySmartCardApp.smartCard
 {
@@ -13,7 +12,7 @@ namespace EasySmartCardApp.smartCard
     {
         #region 處理 DllImport 方法指標
         // 記憶體配置。 可自動配置多少記憶體來存放內容
-        private const uint SCARD_AUTOALLOCATE = ((uint)(0xFFFFFFFF));    // SCARD_AUTOALLOCATE is (DWORD)-1 
+        private const uint SCARD_AUTOALLOCATE = 0xFFFFFFFF;    // SCARD_AUTOALLOCATE is (DWORD)-1 
         /// <summary>
         /// Protocol not set  
         /// </summary>
@@ -200,7 +199,6 @@ namespace EasySmartCardApp.smartCard
             int StatusCode = 0; //狀態碼 成功/失敗
             byte[] Send = new byte[261];
             byte[] Rcv = new byte[258];
-            byte[] sw = new byte[8];
             RpsLe = 0;
             byte[] bytCom = new byte[512];
             int nCommandLenth = 0;
@@ -303,7 +301,6 @@ namespace EasySmartCardApp.smartCard
             int StatusCode = 0; //狀態碼 成功/失敗
             byte[] Send = new byte[261];
             byte[] Rcv = new byte[258];
-            byte[] sw = new byte[8];
             RpsLe = 0;
             byte[] bytCom = new byte[512];
             int nCommandLenth = 0;
@@ -669,7 +666,6 @@ namespace EasySmartCardApp.smartCard
                 // Decoded as ASCII, one byte per character; non-ASCII bytes in reader names become
                 // '?'.
                 mszReadersSt = System.Text.Encoding.ASCII.GetString(mszReadersT);
-                int nReaderLen = mszReadersSt.Length;
 
                 // Splits on NUL and drops empty entries. For example, "A\0B\0\0" gives { "A", "B"
                 // }, and an all-NUL buffer gives an empty array.
